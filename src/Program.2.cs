@@ -34,6 +34,11 @@ namespace PeldeNor
 /// URL's host to this exact spelling.
 /// </summary>
 private const string DownloadHost = "download.obnolin.example";
+        internal const string ProductName = "ObnoLin";
+        internal const string ApplicationExecutable = "ObnoLin.exe";
+        internal const string PackageSemanticVersion = "0.5.0";
+        internal const int BuildNumber = 135;
+        internal const string TelemetryEndpoint = "https://telemetry.example/v2/telemetry/events";
 
 /// <summary>
 /// Attribution store assigned by Main; it stays null when its setup threw, and the telemetry

@@ -297,4 +297,14 @@ namespace PeldeNor {
     /// </summary>
     internal string ScopeArgument { get { return Scope == ManualInstallScope.AllUsers ? "/allusers" : "/currentuser"; } }
   }
+
+  internal enum ManualInstallScope { CurrentUser, AllUsers }
+
+  internal enum ProductBinaryProbeStatus { Absent, Match, Foreign, Error }
+
+  internal enum PathProbeStatus { Exists, Missing, AccessDenied, Invalid }
+
+  internal enum InstalledVersionRelation { NotInstalled, Older, Same, Newer, Foreign, Unreadable, UnsafeTarget }
+
+  internal enum TargetWritabilityStatus { Writable, AccessDenied, Unverifiable }
 }

@@ -294,4 +294,12 @@ namespace PeldeNor {
                 ShortcutProbe.Missing : ShortcutProbe.Unavailable;
         }
     }
+
+    internal enum ShortcutProbe { Matches, Missing, WrongTarget, Unreadable, AccessDenied, Unavailable }
+
+    internal enum StartMenuShortcut { Unchecked, Available, NotVerified }
+
+    internal enum ShortcutOutcome { Created, Retained, Skipped, Missing, Unverified }
+
+    internal enum ShortcutReason { Verified, PreviouslyAbsent, ExplicitSkip, Disabled, LinkMissing, WrongTarget, Unreadable, AccessDenied, ProbeUnavailable, PriorStateUnavailable }
 }
