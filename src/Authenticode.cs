@@ -103,7 +103,13 @@ namespace PeldeNor {
             ProviderCertificatePrefix cert =
                 (ProviderCertificatePrefix)Marshal.PtrToStructure(certificate, typeof(ProviderCertificatePrefix));
             if (cert.Context == IntPtr.Zero) return false;
-            using (X509Certificate2 signerCert = new X509Certificate2(cert.Context))
+            // The certificate is built from the context's encoded bytes, which every runtime reads
+            // (Mono cannot initialize a certificate from a native handle).
+            CertificateContextPrefix context =
+                (CertificateContextPrefix)Marshal.PtrToStructure(cert.Context, typeof(CertificateContextPrefix));
+            byte[] encoded = new byte[context.EncodedSize];
+            Marshal.Copy(context.Encoded, encoded, 0, encoded.Length);
+            using (X509Certificate2 signerCert = new X509Certificate2(encoded))
             using (SHA256 sha256 = SHA256.Create()) {
                 // Hashes the public key bytes returned by GetPublicKey, not the whole certificate.
                 string key = BitConverter.ToString(sha256.ComputeHash(signerCert.GetPublicKey()))
@@ -175,6 +181,13 @@ namespace PeldeNor {
         private struct ProviderCertificatePrefix {
             internal uint Size;
             internal IntPtr Context;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct CertificateContextPrefix {
+            internal uint EncodingType;
+            internal IntPtr Encoded;
+            internal uint EncodedSize;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

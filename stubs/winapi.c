@@ -15,7 +15,7 @@
 #include <stdio.h>
 
 /* UTF-16 path (backslashes allowed, as MONO_IOMAP=all allows them) to a UTF-8 Unix path. */
-static int to_unix_path(const uint16_t *in, char *out, size_t size) {
+int to_unix_path(const uint16_t *in, char *out, size_t size) {
     size_t n = 0;
     for (; in && *in; in++) {
         uint32_t c = *in == '\\' ? '/' : *in;
