@@ -61,6 +61,19 @@ namespace PeldeNor.Tests
         }
 
         [Test]
+        public void CompletionPageOpensOnlyWhenInstalledAndOncePerWindow()
+        {
+            var opened = new List<Uri>();
+            var page = new InstallCompletionPage();
+            page.Show(false, "production", "en", "key", opened.Add);
+            Assert.That(opened, Is.Empty);
+            page.Show(true, "staging", "he", "key", opened.Add);
+            page.Show(true, "staging", "he", "key", opened.Add);
+            Assert.That(opened.Count, Is.EqualTo(1));
+            Assert.That(opened[0].Host, Is.EqualTo("staging.app.example"));
+        }
+
+        [Test]
         public void ShortcutWarningOnlyForAMissingOrUnverifiedShortcut()
         {
             string recovery = InstallerLocale.Text("shortcutCompletionRecovery");
