@@ -37,6 +37,7 @@ namespace PeldeNor.Tests
         [SetUp]
         public void StartCollector()
         {
+            received.Clear();
             folder = Path.Combine(Path.GetTempPath(), "obnolin-state-" + Guid.NewGuid().ToString("N"));
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -106,6 +107,71 @@ namespace PeldeNor.Tests
             Assert.That(received[0]["path"], Is.EqualTo("/v2/telemetry/events"));
             Assert.That(Queued(".sent").Length, Is.EqualTo(2));
             Assert.That(Queued(".json"), Is.Empty);
+        }
+
+        [Test]
+        public void EventIsKeptWhileTheCollectorIsDownAndFinishedWhenRejected()
+        {
+            var state = new InstallationState(folder);
+            UseStore(state);
+            listener.Stop();
+            Program.ObserveVerification(delegate { });
+            state.WaitForImmediateEvents();
+            state.FlushEvents();
+            Assert.That(Queued(".json").Length, Is.EqualTo(2));
+            listener = new HttpListener();
+            listener.Prefixes.Add(collector + "/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+            answer = record => new KeyValuePair<int, string>(400, "{}");
+            state.FlushEvents();
+            Assert.That(Queued(".json"), Is.Empty);
+            Assert.That(Queued(".rejected").Length, Is.EqualTo(2));
+            Assert.That(File.ReadAllText(Queued(".rejected")[0]), Does.Contain("http_400"));
+        }
+
+        [Test]
+        public void InstallReceiptNeedsACampaignAndRetriesWithBackoffUntilAccepted()
+        {
+            var state = new InstallationState(folder);
+            string attempt = Guid.NewGuid().ToString("D"), receipt = Path.Combine(folder, "install-success.json");
+            state.QueueInstallSuccess(attempt);
+            Assert.That(File.Exists(receipt), Is.False);
+            state.EnsureIdentity("summer-7");
+            state.QueueInstallSuccess(attempt);
+            answer = record => new KeyValuePair<int, string>(503, "");
+            state.SendInstallSuccess();
+            var stored = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(receipt));
+            long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            Assert.That(stored["attempts"], Is.EqualTo(1));
+            Assert.That(Convert.ToInt64(stored["next_attempt_at"]) - now, Is.InRange(50000L, 60000L));
+            state.SendInstallSuccess();
+            Assert.That(received.Count, Is.EqualTo(1), "the backoff holds the next try");
+            Assert.That(received[0]["cid"], Is.EqualTo("summer-7"));
+            stored["next_attempt_at"] = 0;
+            File.WriteAllText(receipt, Json.Serialize(stored));
+            answer = Receipt;
+            state.SendInstallSuccess();
+            Assert.That(received.Count, Is.EqualTo(2));
+            Assert.That(File.ReadAllText(Path.Combine(folder, "install-success.done")), Does.Contain("receipt-1"));
+        }
+
+        [Test]
+        public void CampaignIdComesFromTheDownloadNameAndIsKeptOnce()
+        {
+            Assert.That(Program.ResolveCidFromCommandLineArgs(new[] { @"C:\Downloads\ObnoLin Installer summer-7 (2).exe" }), Is.EqualTo("summer-7"));
+            Assert.That(Program.ResolveCidFromCommandLineArgs(new[] { "ObnoLin.cid-spring.exe" }), Is.EqualTo("spring"));
+            Assert.That(Program.ResolveCidFromCommandLineArgs(new[] { "ObnoLin Installer.exe" }), Is.Null);
+            Assert.That(Program.ResolveCidFromCommandLineArgs(new[] { "ObnoLin Installer a.exe", "--payload=ObnoLin Setup 0.5.0.exe" }), Is.Null);
+            var state = new InstallationState(folder);
+            Assert.That(state.EnsureIdentity("summer-7")["attribution_cid"], Is.EqualTo("summer-7"));
+            Assert.That(new InstallationState(folder).EnsureIdentity("autumn")["attribution_cid"], Is.EqualTo("summer-7"));
+            // A stored identity with a field it may not hold is refused.
+            string identity = Path.Combine(folder, "identity.json");
+            var stored = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(identity));
+            stored["note"] = 1;
+            File.WriteAllText(identity, Json.Serialize(stored));
+            Assert.That(Assert.Throws<IOException>(() => state.EnsureIdentity(null)).Message, Is.EqualTo("installation_identity_invalid"));
         }
     }
 }
