@@ -173,5 +173,20 @@ namespace PeldeNor.Tests
             File.WriteAllText(identity, Json.Serialize(stored));
             Assert.That(Assert.Throws<IOException>(() => state.EnsureIdentity(null)).Message, Is.EqualTo("installation_identity_invalid"));
         }
+
+        [Test]
+        public void FirstInstallOutcomeIsKeptLoggedAndSent()
+        {
+            answer = Receipt;
+            var state = new InstallationState(folder);
+            string attempt = Guid.NewGuid().ToString("D");
+            state.CommitInstallOutcome(attempt, null, "full_ui", "full", "first_run", "verify", "failed", "integrity", 1200, "manual", null, null, 135, 40, true);
+            state.WaitForImmediateEvents();
+            Assert.That(received.Select(record => record["event_name"]), Has.Member("cue_install_failed"));
+            var later = state.SaveInstallOutcome(attempt, null, "full_ui", "full", "first_run", "complete", "success", null, 1500, "manual");
+            Assert.That(Json.Serialize(later), Does.Contain("\"failed\"").And.Not.Contain("\"success\""));
+            Assert.That(File.ReadAllText(state.InstallLogPath(attempt)), Does.Contain("integrity"));
+            Assert.That(state.SaveInstallOutcome("not-an-attempt", null, "full_ui", "full", "first_run", "verify", "failed", null, 1, "manual"), Is.Null);
+        }
     }
 }
