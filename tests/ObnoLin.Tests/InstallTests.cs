@@ -110,7 +110,6 @@ namespace PeldeNor.Tests
                 "[assembly: AssemblyInformationalVersion(\"" + version + "\")]\n[assembly: AssemblyFileVersion(\"" + build + "\")]\n" +
                 "class Payload { static void Main() {} }";
             string output = Path.Combine(folder, name);
-            Directory.CreateDirectory(Path.GetDirectoryName(output));
             CompilerResults result = new CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters { OutputAssembly = output, GenerateExecutable = true }, source);
             Assert.That(result.Errors.HasErrors, Is.False);

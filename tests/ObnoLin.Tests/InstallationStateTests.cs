@@ -43,10 +43,7 @@ namespace PeldeNor.Tests
             free.Start();
             collector = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            listener = new HttpListener();
-            listener.Prefixes.Add(collector + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Listen();
         }
 
         [TearDown]
@@ -55,6 +52,14 @@ namespace PeldeNor.Tests
             if (listener.IsListening) listener.Stop();
             UseStore(null);
             Directory.Delete(folder, true);
+        }
+
+        private void Listen()
+        {
+            listener = new HttpListener();
+            listener.Prefixes.Add(collector + "/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         private void Serve()
@@ -119,10 +124,7 @@ namespace PeldeNor.Tests
             state.WaitForImmediateEvents();
             state.FlushEvents();
             Assert.That(Queued(".json").Length, Is.EqualTo(2));
-            listener = new HttpListener();
-            listener.Prefixes.Add(collector + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Listen();
             answer = record => new KeyValuePair<int, string>(400, "{}");
             state.FlushEvents();
             Assert.That(Queued(".json"), Is.Empty);

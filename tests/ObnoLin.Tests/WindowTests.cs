@@ -34,7 +34,8 @@ namespace PeldeNor.Tests
             using (InstallerWindow window = new InstallerWindow(delegate { if (failures.Count > 0) throw failures.Dequeue(); }, openCompletionPage: opened.Add))
             {
                 window.Show();
-                Field<TextBox>(window, "directory").Text = @"\tmp\Apps";
+                TextBox directory = Field<TextBox>(window, "directory");
+                directory.Text = @"\tmp\Apps";
                 Field<CheckBox>(window, "launch").Checked = false;
                 Button primary = Field<Button>(window, "primary"), secondary = Field<Button>(window, "secondary");
                 typeof(InstallerWindow).GetMethod("BeginInstall", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { false });
@@ -44,13 +45,13 @@ namespace PeldeNor.Tests
                 Assert.That(window.InstallExitCode, Is.EqualTo(112));
                 // Mono gives the chosen folder back with '/', which the folder check refuses, so it
                 // is entered again in the Windows form before each retry.
-                Field<TextBox>(window, "directory").Text = @"\tmp\Apps";
+                directory.Text = @"\tmp\Apps";
                 secondary.PerformClick();
                 Pump(window);
-                Assert.That(primary.Text, Is.EqualTo(InstallerLocale.Text("retry")), "after the second run ");
+                Assert.That(primary.Text, Is.EqualTo(InstallerLocale.Text("retry")), "after the second run");
                 Assert.That(Field<Label>(window, "detail").Text, Is.EqualTo(InstallerLocale.Text("invalidPackage") + " [integrity]"));
                 Assert.That(opened, Is.Empty);
-                Field<TextBox>(window, "directory").Text = @"\tmp\Apps";
+                directory.Text = @"\tmp\Apps";
                 primary.PerformClick();
                 Pump(window);
                 Assert.That(window.InstallExitCode, Is.EqualTo(0));
