@@ -8,7 +8,7 @@
                              POST /api/events/install-success, answered with an accepted receipt
 Every request (method, host, path, headers, body) is appended as one JSON line to the log file.
 Usage: server.py INSTALLER CERT KEY LOG"""
-import base64, hashlib, http.server, json, os, ssl, subprocess, sys, uuid
+import base64, hashlib, http.server, json, ssl, subprocess, sys, uuid
 
 INSTALLER, CERT, KEY, LOG = sys.argv[1:5]
 VERSION, BUILD = "0.5.0", "135"
