@@ -62,8 +62,11 @@ namespace PeldeNor {
             // so the finally skips it if it was never allocated.
             IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
             IntPtr dataPtr = IntPtr.Zero;
+            // Set once StructureToPtr has copied the path string, which DestroyStructure frees.
+            bool destroyFileInfo = false;
             try {
                 Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+                destroyFileInfo = true;
                 WinTrustData data = new WinTrustData {
                     Size = (uint)Marshal.SizeOf(typeof(WinTrustData)),
                     UiChoice = UiChoiceNone,
@@ -85,6 +88,7 @@ namespace PeldeNor {
                 return result == 0;
             } finally {
                 if (dataPtr != IntPtr.Zero) Marshal.FreeHGlobal(dataPtr);
+                if (destroyFileInfo) Marshal.DestroyStructure(fileInfoPtr, typeof(WinTrustFileInfo));
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }

@@ -299,7 +299,8 @@ internal sealed class InstallationState
         try {
             // A leftover .json beside a finished marker is removed without sending.
             if (File.Exists(Path.ChangeExtension(path, ".sent")) || File.Exists(Path.ChangeExtension(path, ".rejected"))) { File.Delete(path); return true; }
-            var record = ReadObject(path, 4096); if (!(ValidQueuedEvent(record))) return true;
+            // A file that cannot be read or parsed is skipped like an invalid record.
+            Dictionary<string, object> record; try { record = ReadObject(path, 4096); } catch { return true; } if (!(ValidQueuedEvent(record))) return true;
             // A record that is invalid, misnamed or from another client stays on disk unsent.
             // Pruning removes it once it is older than 72 hours or unreadable.
             if (Convert.ToString(record["event_id"]) != Path.GetFileNameWithoutExtension(path) || Convert.ToString(record["client_id"]) != Convert.ToString(EnsureIdentity(null)["analytics_client_id"])) return true;
@@ -311,7 +312,7 @@ internal sealed class InstallationState
             using (var stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
             // The event is marked sent only on a 202 whose receipt says durably_received, accepted
             // true and the same event id. Otherwise the file stays and is retried.
-            using (var response = (HttpWebResponse)request.GetResponse()) { if (response.StatusCode != HttpStatusCode.Accepted) return true; using (var stream = response.GetResponseStream()) using (var reader = new StreamReader(stream, Encoding.UTF8)) { var buffer = new char[2049]; int length = reader.ReadBlock(buffer, 0, buffer.Length); if (length > 2048) return true; var receipt = json.Deserialize<Dictionary<string, object>>(new String(buffer, 0, length)); if (receipt != null && receipt.TryGetValue("receipt", out object state) && Convert.ToString(state) == "durably_received" && receipt.TryGetValue("accepted", out object accepted) && accepted is bool && (bool)accepted && receipt.TryGetValue("event_id", out object eventId) && Convert.ToString(eventId) == Convert.ToString(record["event_id"])) MarkFinished(path, ".sent"); } }
+            using (var response = (HttpWebResponse)request.GetResponse()) { if (response.StatusCode != HttpStatusCode.Accepted) return true; using (var stream = response.GetResponseStream()) using (var reader = new StreamReader(stream, Encoding.UTF8)) { var buffer = new char[2049]; int length = reader.ReadBlock(buffer, 0, buffer.Length); if (length > 2048) return true; Dictionary<string, object> receipt; try { receipt = json.Deserialize<Dictionary<string, object>>(new String(buffer, 0, length)); } catch { return true; } if (receipt != null && receipt.TryGetValue("receipt", out object state) && Convert.ToString(state) == "durably_received" && receipt.TryGetValue("accepted", out object accepted) && accepted is bool && (bool)accepted && receipt.TryGetValue("event_id", out object eventId) && Convert.ToString(eventId) == Convert.ToString(record["event_id"])) MarkFinished(path, ".sent"); } }
         }
         catch (WebException error) { using (var response = error.Response as HttpWebResponse) { if (response != null && (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Conflict || response.StatusCode == HttpStatusCode.RequestEntityTooLarge || response.StatusCode == (HttpStatusCode)422)) { try { MarkFinished(path, ".rejected", "http_" + (int)response.StatusCode); } catch { } return true; } } return false; }
         catch { return false; }

@@ -871,7 +871,9 @@ namespace PeldeNor {
                 if (File.Exists(Path.ChangeExtension(path, ".sent")) || File.Exists(Path.ChangeExtension(path, ".rejected"))) {
                     File.Delete(path); return true;
                 }
-                Dictionary<string, object> envelope = ReadObject(path, 4096);
+                Dictionary<string, object> envelope;
+                // A file that cannot be read or parsed is skipped like an invalid record.
+                try { envelope = ReadObject(path, 4096); } catch { return true; }
                 if (!ValidQueuedEvent(envelope)) return true;
                 // An event is sent only when its id matches its file name and its client matches
                 // the current identity. Otherwise the file is kept but never sent.
@@ -901,11 +903,13 @@ namespace PeldeNor {
                         if (response.StatusCode != HttpStatusCode.Accepted) return true;
                         using (Stream stream = response.GetResponseStream())
                         using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
-                            // One character past the 2048 cap detects an over-long receipt, which
-                            // is treated as unconfirmed.
+                            // One character past the 2048 cap detects an over-long receipt.
                             char[] buffer = new char[2049]; int count = reader.ReadBlock(buffer, 0, buffer.Length);
+                            // An over-long or unparsable receipt is treated as unconfirmed.
                             if (count > 2048) return true;
-                            Dictionary<string, object> receipt = json.Deserialize<Dictionary<string, object>>(new string(buffer, 0, count));
+                            Dictionary<string, object> receipt;
+                            try { receipt = json.Deserialize<Dictionary<string, object>>(new string(buffer, 0, count)); }
+                            catch { return true; }
                             object state, accepted, received;
                             if (receipt != null && receipt.TryGetValue("receipt", out state) &&
                                 Convert.ToString(state) == "durably_received" &&
