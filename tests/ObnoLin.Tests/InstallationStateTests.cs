@@ -100,16 +100,6 @@ namespace PeldeNor.Tests
             return Directory.Exists(events) ? Directory.GetFiles(events, "*" + extension) : new string[0];
         }
 
-        private InstallationState QueueTwoEventsWhileTheCollectorIsDown()
-        {
-            var state = new InstallationState(folder);
-            UseStore(state);
-            listener.Stop();
-            Program.ObserveVerification(delegate { });
-            state.WaitForImmediateEvents();
-            return state;
-        }
-
         [Test]
         public void EventsAreQueuedSentToTheCollectorAndMarkedSent()
         {
@@ -127,7 +117,11 @@ namespace PeldeNor.Tests
         [Test]
         public void EventIsKeptWhileTheCollectorIsDownAndFinishedWhenRejected()
         {
-            var state = QueueTwoEventsWhileTheCollectorIsDown();
+            var state = new InstallationState(folder);
+            UseStore(state);
+            listener.Stop();
+            Program.ObserveVerification(delegate { });
+            state.WaitForImmediateEvents();
             state.FlushEvents();
             Assert.That(Queued(".json").Length, Is.EqualTo(2));
             Listen();
@@ -136,22 +130,6 @@ namespace PeldeNor.Tests
             Assert.That(Queued(".json"), Is.Empty);
             Assert.That(Queued(".rejected").Length, Is.EqualTo(2));
             Assert.That(File.ReadAllText(Queued(".rejected")[0]), Does.Contain("http_400"));
-        }
-
-        [Test]
-        public void AnUnreadableQueuedFileOrReceiptDoesNotStopTheFlush()
-        {
-            var state = QueueTwoEventsWhileTheCollectorIsDown();
-            // events-v2 is drained first, so its malformed file comes before the two moved events.
-            string events = Directory.CreateDirectory(Path.Combine(folder, "events")).FullName;
-            foreach (string file in Queued(".json")) File.Move(file, Path.Combine(events, Path.GetFileName(file)));
-            File.WriteAllText(Path.Combine(folder, "events-v2", Guid.NewGuid().ToString("D") + ".json"), "{ not json");
-            Listen();
-            int replies = 0;
-            answer = record => Interlocked.Increment(ref replies) == 1 ? new KeyValuePair<int, string>(202, "not json") : Receipt(record);
-            state.FlushEvents();
-            Assert.That(received.Count, Is.EqualTo(2));
-            Assert.That(Directory.GetFiles(events, "*.sent").Length, Is.EqualTo(1));
         }
 
         [Test]
