@@ -892,7 +892,7 @@ namespace PeldeNor {
                     File.Delete(path); return true;
                 }
                 byte[] data = Encoding.UTF8.GetBytes(json.Serialize(envelope));
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://telemetry.example/v2/telemetry/events");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Program.TelemetryEndpoint);
                 request.Method = "POST"; request.AllowAutoRedirect = false; request.ContentType = "application/json";
                     request.Timeout = 5000; request.ReadWriteTimeout = 5000;
                     request.ContentLength = data.Length;

@@ -197,17 +197,17 @@ namespace PeldeNor
             this.isOnlineMode = isOnlineMode;
             // Offline entry already knows this release's identity, so Same/Newer
             // detection is possible up front.
-            this.resolvedDisplayVersion = isOnlineMode ? null : "0.5.0";
-            this.resolvedTargetBuild = isOnlineMode ? 0 : 135;
+            this.resolvedDisplayVersion = isOnlineMode ? null : Program.PackageSemanticVersion;
+            this.resolvedTargetBuild = isOnlineMode ? 0 : Program.BuildNumber;
             // When no opener is supplied, the completion page URL is handed to the shell.
             this.openCompletionPage = openCompletionPage ?? delegate(Uri url) { Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true }); };
             this.InstallExitCode = 1223;
             // The suggested folder starts under the user's local application data, Programs\Cue
             // Office. SelectInitialInstallDirectory may replace it using the scope settings.
-            string defaultDirectory = Program.SelectInitialInstallDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ObnoLin"), scope);
+            string defaultDirectory = Program.SelectInitialInstallDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", Program.ProductName), scope);
             InstallDirectory = defaultDirectory;
             this.startAutomatically = startAutomatically;
-            Text = "ObnoLin";
+            Text = Program.ProductName;
             // Sizes are scaled by hand through layoutScale, so WinForms auto-scaling is switched
             // off to avoid scaling everything twice.
             AutoScaleMode = AutoScaleMode.None;
@@ -550,7 +550,7 @@ namespace PeldeNor
             {
                 // Uses the same defaults as BeginInstall, so both methods accept and reject the
                 // same folders.
-                string productName = String.IsNullOrEmpty(scopeEnvironment.ProductName) ? "ObnoLin" : scopeEnvironment.ProductName;
+                string productName = String.IsNullOrEmpty(scopeEnvironment.ProductName) ? Program.ProductName : scopeEnvironment.ProductName;
                 Func<string, bool> localDriveProbe = scopeEnvironment.IsSupportedLocalDrive ?? (Func<string, bool>)InstallerWindowsTrust.IsSupportedLocalDrive;
                 Func<string, PathProbeStatus> pathProbe = scopeEnvironment.ProbeDirectory ?? InstallerWindowsTrust.ProbeDirectoryStatus;
                 normalizedDirectory = NormalizeInstallDirectory(directory.Text, productName, localDriveProbe, pathProbe);
@@ -568,8 +568,8 @@ namespace PeldeNor
             if (decision.Relation == InstalledVersionRelation.Newer)
             {
                 customDirectoryVersionHold = decision;
-                primary.Text = InstallerLocale.Text("openApp", "ObnoLin");
-                detail.Text = InstallerLocale.Text("newerInstalledDetail", "ObnoLin", decision.InstalledDisplayVersion);
+                primary.Text = InstallerLocale.Text("openApp", Program.ProductName);
+                detail.Text = InstallerLocale.Text("newerInstalledDetail", Program.ProductName, decision.InstalledDisplayVersion);
                 ApplyCustomVersionDetailLayout();
                 return;
             }
@@ -577,7 +577,7 @@ namespace PeldeNor
             {
                 customDirectoryVersionHold = decision;
                 primary.Text = InstallerLocale.Text("install");
-                detail.Text = InstallerLocale.Text("alreadyLatestDetail", "ObnoLin", decision.InstalledDisplayVersion);
+                detail.Text = InstallerLocale.Text("alreadyLatestDetail", Program.ProductName, decision.InstalledDisplayVersion);
                 ApplyCustomVersionDetailLayout();
                 return;
             }
@@ -599,10 +599,10 @@ namespace PeldeNor
             heading.Bounds = LayoutBounds(100, 377, 600, 38);
             heading.Text = InstallerLocale.Text(newer ? "newerInstalledHeading" : "alreadyLatestHeading");
             detail.Bounds = LayoutBounds(50, 415, 700, 45);
-            detail.Text = InstallerLocale.Text(newer ? "newerInstalledDetail" : "alreadyLatestDetail", "ObnoLin", decision.InstalledDisplayVersion);
+            detail.Text = InstallerLocale.Text(newer ? "newerInstalledDetail" : "alreadyLatestDetail", Program.ProductName, decision.InstalledDisplayVersion);
             detail.Visible = true;
             primary.Bounds = LayoutBounds(240, 470, 320, 46);
-            primary.Text = InstallerLocale.Text("openApp", "ObnoLin"); primary.Visible = true;
+            primary.Text = InstallerLocale.Text("openApp", Program.ProductName); primary.Visible = true;
             secondary.Bounds = LayoutBounds(240, 525, 320, 32);
             secondary.Enabled = true;
             secondary.Text = InstallerLocale.Text("reinstallOverwrite");
@@ -651,7 +651,7 @@ namespace PeldeNor
             string normalizedDirectory;
             try
             {
-                string productName = scopeEnvironment != null && !String.IsNullOrEmpty(scopeEnvironment.ProductName) ? scopeEnvironment.ProductName : "ObnoLin";
+                string productName = scopeEnvironment != null && !String.IsNullOrEmpty(scopeEnvironment.ProductName) ? scopeEnvironment.ProductName : Program.ProductName;
                 Func<string, bool> localDriveProbe = scopeEnvironment != null && scopeEnvironment.IsSupportedLocalDrive != null ? scopeEnvironment.IsSupportedLocalDrive : (Func<string, bool>)InstallerWindowsTrust.IsSupportedLocalDrive;
                 Func<string, PathProbeStatus> pathProbe = scopeEnvironment != null && scopeEnvironment.ProbeDirectory != null ? scopeEnvironment.ProbeDirectory : (Func<string, PathProbeStatus>)InstallerWindowsTrust.ProbeDirectoryStatus;
                 normalizedDirectory = NormalizeInstallDirectory(directory.Text, productName, localDriveProbe, pathProbe);
@@ -848,7 +848,7 @@ namespace PeldeNor
         /// Uses only the text checks: with no drive predicate, the drive and directory probes are
         /// skipped.
         /// </summary>
-        internal static string ValidateDirectory(string path) { return NormalizeInstallDirectory(path, "ObnoLin"); }
+        internal static string ValidateDirectory(string path) { return NormalizeInstallDirectory(path, Program.ProductName); }
 
         /// <summary>
         /// Always ends the path in the product folder. D:\Apps becomes D:\Apps\ObnoLin.
@@ -950,7 +950,7 @@ namespace PeldeNor
             Program.RecordOfflineUi("launch_requested", demandId);
             try
             {
-                string executable = Path.Combine(InstallDirectory, "ObnoLin.exe");
+                string executable = Path.Combine(InstallDirectory, Program.ApplicationExecutable);
                 // Launches only a file that exists and passes the product inspection. Anything
                 // else becomes a launchFailed error shown in the window.
                 if (!File.Exists(executable) || InstallerWindowsTrust.InspectProductExecutable(executable) != 0) throw new IOException(InstallerLocale.Text("launchFailed"));

@@ -226,7 +226,7 @@ private static void BeginTelemetryAttempt(
     // Neither a resume nor a deferred start writes the begin step here; for the full kind it is
     // tagged with build 135, the fixed build the offline payload must carry.
     if (!resuming && !deferDownloadStarted)
-        RecordInstallLog("begin", "started", clickClock, null, null, null, TelemetryKind == "full" ? 135 : (int?)null);
+        RecordInstallLog("begin", "started", clickClock, null, null, null, TelemetryKind == "full" ? BuildNumber : (int?)null);
     if (TelemetryKind == "bootstrap")
     {
         // A resume is always reported as resumed and also counts as the start event for the
@@ -266,7 +266,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
     // measurement.
     if (TelemetryDownloaded || TelemetryKind == "full")
     {
-        int target = TelemetryKind == "full" ? 135 : DownloadTiming.TargetBuild;
+        int target = TelemetryKind == "full" ? BuildNumber : DownloadTiming.TargetBuild;
         ReportInstallOutcome("cancelled", TelemetryAttemptClock, TelemetryAttemptTrigger, target, 0L, "prepare", null);
         return;
     }
@@ -338,7 +338,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 // The click clock is stopped so the reported duration ends at the rejection.
                 clickClock.Stop();
                 TryQueue(TelemetryStore, "cue_install_started", "started", null, null, trigger);
-                ReportInstallOutcome("failed", clickClock, trigger, 135, 0L, "prepare",
+                ReportInstallOutcome("failed", clickClock, trigger, BuildNumber, 0L, "prepare",
                     new InstallPhaseFailure("Installation directory is invalid.", "invalid_destination", null, error));
                 RecordOfflineUi("failure_shown");
                 return;
@@ -382,7 +382,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                     string cid = ResolveCidFromCommandLineArgs(Environment.GetCommandLineArgs(), null, null);
                     string attributionRoot = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                        "ObnoLin", "Attribution");
+                        ProductName, "Attribution");
                     // Attribution is best-effort; a malformed local identity must
                     // never block installation.
                     InstallationState attribution = null;
@@ -428,7 +428,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                         long verifyMilliseconds = 0L;
                         // The full kind targets fixed build 135; online the build comes from the
                         // manifest.
-                        int targetBuild = offlinePayload == null ? 0 : 135;
+                        int targetBuild = offlinePayload == null ? 0 : BuildNumber;
                         try
                         {
                             string readyInstallerPath = offlinePayload;
@@ -530,7 +530,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                                 // The offline payload is compared as version 0.5.0 build 135, the
                                 // same identity VerifyOfflinePayload demands of the file.
                                 if (ApplyOfflinePreFlightDecision(
-                                    EvaluateInstalledVersion(window.InstallDirectory, "0.5.0", targetBuild, initialScope),
+                                    EvaluateInstalledVersion(window.InstallDirectory, PackageSemanticVersion, targetBuild, initialScope),
                                     window, InstallationKind, targetBuild))
                                 {
                                     return;
@@ -592,7 +592,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                                     // StartInstaller disposes the handle right after its launch
                                     // attempt; the phase callback keeps installStage and the logs
                                     // in step with launch, execute and check_target.
-                                    StartInstaller(readyInstallerPath, lockedInstaller, window, manifest == null ? "0.5.0" : manifest.Version, targetBuild, delegate(string stage) {
+                                    StartInstaller(readyInstallerPath, lockedInstaller, window, manifest == null ? PackageSemanticVersion : manifest.Version, targetBuild, delegate(string stage) {
                                         installStage = stage;
                                         RecordOfflinePhase(stage);
                                         RecordInstallLog(stage, "started", installClock, null, null, null, targetBuild);
@@ -617,7 +617,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                                     if (committed != null && Object.Equals(committed["state"], "success"))
                                         attribution.QueueInstallSuccess(TelemetryAttempt);
                                     attribution.RecordInstalledTarget(TelemetryAttempt,
-                                        Path.Combine(window.InstallDirectory, "ObnoLin.exe"), targetBuild);
+                                        Path.Combine(window.InstallDirectory, ApplicationExecutable), targetBuild);
                                 }
                             }, window.StartTrigger);
                             // The attempt is finished, so a pause or cancel afterwards reports
@@ -685,7 +685,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
         // Parses the campaign id from the download executable name.
         internal static string ParseCidFromExecutableName(string fileName)
         {
-            return InstallationState.ParseFilename(fileName, "ObnoLin", true);
+            return InstallationState.ParseFilename(fileName, ProductName, true);
         }
 
         // Resolves the campaign id from the executable name in Args[0]; a
@@ -698,7 +698,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             // file name replaces that result with the third argument false instead of true, the
             // last such argument wins, and null entries are skipped.
             if (args == null || args.Length == 0) { return null; }
-            string name = string.IsNullOrEmpty(productName) ? "ObnoLin" : productName;
+            string name = string.IsNullOrEmpty(productName) ? ProductName : productName;
             string cid = string.IsNullOrEmpty(productName) && packageVersion == null
                 ? ParseCidFromExecutableName(Path.GetFileName(args[0]))
                 : InstallationState.ParseFilename(Path.GetFileName(args[0]), name, true, packageVersion);
@@ -975,7 +975,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             // Each probe comes from the scope when provided and falls back to the real Windows
             // checks.
             string productName = scope != null && !string.IsNullOrEmpty(scope.ProductName)
-                ? scope.ProductName : "ObnoLin";
+                ? scope.ProductName : ProductName;
             Func<string, bool> isSupportedLocalDrive = scope != null && scope.IsSupportedLocalDrive != null
                 ? scope.IsSupportedLocalDrive : InstallerWindowsTrust.IsSupportedLocalDrive;
             Func<string, PathProbeStatus> probeDirectory = scope != null && scope.ProbeDirectory != null
@@ -1149,7 +1149,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             // registry read error, a path needing privilege or a probe error turns a would-be
             // "first_run" into "unknown".
             string productName = scope != null && !string.IsNullOrEmpty(scope.ProductName)
-                ? scope.ProductName : "ObnoLin";
+                ? scope.ProductName : ProductName;
             bool uncertain = scope != null && scope.RegistryReadError;
             var isSupportedLocalDrive = scope != null && scope.IsSupportedLocalDrive != null
                 ? scope.IsSupportedLocalDrive : (Func<string,bool>)InstallerWindowsTrust.IsSupportedLocalDrive;
@@ -1430,8 +1430,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
                 // The file must report the product name, version 0.5.0 and FileVersion "135"; any
                 // mismatch disposes the handle and throws.
-                string expectedProduct = "0.5.0", expectedBuild = 135.ToString();
-                if (info.ProductName != "ObnoLin" || !MatchesPackageVersion(info.ProductVersion, expectedProduct) || info.FileVersion != expectedBuild)
+                if (info.ProductName != ProductName || !MatchesPackageVersion(info.ProductVersion, PackageSemanticVersion) || info.FileVersion != BuildNumber.ToString())
                     throw new InvalidDataException(InstallerLocale.Text("invalidPackage"));
                 return handle;
             }
@@ -1560,10 +1559,10 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 if (response.StatusCode != HttpStatusCode.OK) { throw new InstallPhaseFailure("Manifest download failed.", "http"); }
                 // ContentLength is -1 when unknown, so only a declared oversize body is refused
                 // here; CopyBounded enforces the same limit while reading.
-                if (response.ContentLength > 65536) { throw new InvalidDataException("Manifest is too large."); }
+                if (response.ContentLength > MaximumManifestBytes) { throw new InvalidDataException("Manifest is too large."); }
                 using (Stream input = response.GetResponseStream()) using (MemoryStream output = new MemoryStream())
                 {
-                    CopyBounded(input, output, 65536);
+                    CopyBounded(input, output, MaximumManifestBytes);
                     // A declared length must be met exactly; a short body is reported as
                     // incomplete.
                     if (response.ContentLength >= 0 && output.Length != response.ContentLength) { throw new InstallPhaseFailure("Manifest download was incomplete.", "incomplete"); }
@@ -1576,7 +1575,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
         {
             // A release record wraps the signed installation manifest; check the
             // record's scope and verify the inner signed document.
-            JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 65536 };
+            JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes };
             // Without a bootstrap key the bytes are taken as the signed manifest itself.
             var document = serializer.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bytes));
             if (document == null || !document.ContainsKey("bootstrap")) return ParseAndVerifyManifest(bytes);
@@ -1604,9 +1603,9 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
         {
             // The signature covers the raw base64url-decoded signedPayload bytes, while the
             // signature field itself is standard base64.
-            if (bytes == null || bytes.Length == 0 || bytes.Length > 65536)
+            if (bytes == null || bytes.Length == 0 || bytes.Length > MaximumManifestBytes)
                 throw new InvalidDataException("Manifest is empty or too large.");
-            var serializer = new JavaScriptSerializer { MaxJsonLength = 65536 };
+            var serializer = new JavaScriptSerializer { MaxJsonLength = MaximumManifestBytes };
             var model = serializer.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bytes));
             if (model == null) throw new InvalidDataException("Manifest is invalid.");
             string algorithm;
@@ -1614,7 +1613,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             if (!String.Equals(algorithm, SignatureAlgorithm, StringComparison.Ordinal))
                 throw new InvalidDataException("Manifest signature algorithm is invalid.");
             string encodedPayload;
-            RequireString(model,"signedPayload",65536,false,out encodedPayload);
+            RequireString(model,"signedPayload",MaximumManifestBytes,false,out encodedPayload);
             string encodedSignature;
             RequireString(model,"signature",4096,false,out encodedSignature);
             byte[] payload = FromBase64Url(encodedPayload);
@@ -1975,7 +1974,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
                 // The binary must report the product name, the manifest version and the exact
                 // build string as its FileVersion.
-                if (!String.Equals(info.ProductName, "ObnoLin", StringComparison.Ordinal)
+                if (!String.Equals(info.ProductName, ProductName, StringComparison.Ordinal)
                     || !MatchesPackageVersion(info.ProductVersion, manifest.Version)
                     || !String.Equals(info.FileVersion, manifest.BuildNumber, StringComparison.Ordinal))
                 { throw new InvalidDataException("Installer product or build identity mismatch."); }
@@ -2020,7 +2019,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             if (!ui.DesktopShortcut) { arguments += " --no-desktop-shortcut"; }
             // The install directory is appended last, after all other switches.
             arguments += " /D=" + ui.InstallDirectory;
-            string executable = Path.Combine(ui.InstallDirectory, "ObnoLin.exe");
+            string executable = Path.Combine(ui.InstallDirectory, ApplicationExecutable);
             var info = new ProcessStartInfo { FileName = path, UseShellExecute = false, Arguments = arguments };
             // The phase callback advances the caller's stage before each step, so a failure is
             // reported at launch, execute or check_target.
@@ -2145,7 +2144,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             // choice as it was.
             if (InstallationKind == "first_run")
                 RememberPinChoice(Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.LocalApplicationData), "ObnoLin"),
+                    Environment.SpecialFolder.LocalApplicationData), ProductName),
                     executable, ui.PinTaskbar);
         }
 
@@ -2222,7 +2221,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
             // whole scope.
             ManualScopeProbeEnvironment scope = new ManualScopeProbeEnvironment
             {
-                ProductName = "ObnoLin",
+                ProductName = Program.ProductName,
                 Hklm64InstallLocation = ReadInstallLocation(RegistryHive.LocalMachine, RegistryView.Registry64, subKeyTail, ref registryReadError),
                 Hklm32InstallLocation = ReadInstallLocation(RegistryHive.LocalMachine, RegistryView.Registry32, subKeyTail, ref registryReadError),
                 Hkcu64InstallLocation = ReadInstallLocation(RegistryHive.CurrentUser, RegistryView.Registry64, subKeyTail, ref registryReadError),
@@ -2231,9 +2230,9 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 IsSupportedLocalDrive = InstallerWindowsTrust.IsSupportedLocalDrive,
                 ProbeDirectory = InstallerWindowsTrust.ProbeDirectoryStatus,
                 ProbeExistingDirectoryWriteCode = InstallerWindowsTrust.ProbeDirectoryWriteAccess,
-                ProbeProductExecutable = delegate(string dir) { return DefaultProbeInstalledExecutable(dir, "ObnoLin"); },
-                ProbeProductUninstaller = delegate(string dir) { return DefaultProbeInstalledUninstaller(dir, "ObnoLin"); },
-                ProbeInstalledVersion = delegate(string dir) { return DefaultProbeInstalledVersion(dir, "ObnoLin"); }
+                ProbeProductExecutable = delegate(string dir) { return DefaultProbeInstalledExecutable(dir, ProductName); },
+                ProbeProductUninstaller = delegate(string dir) { return DefaultProbeInstalledUninstaller(dir, ProductName); },
+                ProbeInstalledVersion = delegate(string dir) { return DefaultProbeInstalledVersion(dir, ProductName); }
             };
             return scope;
         }
@@ -2271,7 +2270,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
         {
             // Without a probe environment the fresh directory is used.
             if (environment == null) return freshDirectory;
-            string productName = environment.ProductName ?? "ObnoLin";
+            string productName = environment.ProductName ?? ProductName;
             var isSupportedLocalDrive = environment.IsSupportedLocalDrive
                 ?? (Func<string,bool>)InstallerWindowsTrust.IsSupportedLocalDrive;
             Func<string,PathProbeStatus> probeDirectory = environment.ProbeDirectory
@@ -2428,8 +2427,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 || probeExistingDirectoryWriteCode == null)
             { return TargetWritabilityStatus.Unverifiable; }
             string current = normalizedTarget;
-            const int maxDepth = 256;
-            for (int depth = 0; depth < maxDepth && !String.IsNullOrEmpty(current); depth++)
+            for (int depth = 0; depth < MaxDirectoryProbeDepth && !String.IsNullOrEmpty(current); depth++)
             {
                 PathProbeStatus probe = probeDirectory(current);
                 if (probe == PathProbeStatus.Exists)
@@ -2446,10 +2444,10 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
                 if (probe == PathProbeStatus.AccessDenied) { win32Error = 5;
                     return TargetWritabilityStatus.AccessDenied; }
                 if (probe == PathProbeStatus.Invalid) { return TargetWritabilityStatus.Unverifiable; }
-                string pop = ParentDirectory(current);
-                if (String.IsNullOrEmpty(pop) || String.Equals(pop, current, StringComparison.OrdinalIgnoreCase))
+                string parent = ParentDirectory(current);
+                if (String.IsNullOrEmpty(parent) || String.Equals(parent, current, StringComparison.OrdinalIgnoreCase))
                 { return TargetWritabilityStatus.Unverifiable; }
-                current = pop;
+                current = parent;
             }
             return TargetWritabilityStatus.Unverifiable;
         }
@@ -2494,7 +2492,7 @@ private static void EmitDownloadStartedIfNeeded(string trigger, Stopwatch clickC
 
         private static void ShowError(string message)
         {
-            MessageBox.Show(message, "ObnoLin", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(message, ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }
